@@ -7,6 +7,9 @@ using System.Windows.Media.Imaging;
 
 namespace FrameLift.Core
 {
+    /// <summary>Where a clip stands: not boosted yet, being boosted, or how its boost ended.</summary>
+    public enum ClipState { Ready, Rendering, Done, Failed, Stopped }
+
     /// <summary>One video in the queue. Raises INotifyPropertyChanged so the UI updates live.</summary>
     public sealed class ClipItem : INotifyPropertyChanged
     {
