@@ -45,16 +45,16 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         path = self.path.split("?")[0]
-        releases = sorted((tuple(int(n) for n in m.group(1).split(".")), m.group(0))
+        releases = sorted((tuple(int(n) for n in m.group(1).split(".")), m.group(1), m.group(0))
                           for m in map(INSTALLER.match, os.listdir(RELEASES)) if m)
         if path == "/framelift/version.json" and releases:
-            version, name = releases[-1]
+            _, version, name = releases[-1]
             with open(os.path.join(RELEASES, name), "rb") as f:
                 data = f.read()
-            self.answer(200, {"version": ".".join(map(str, version)), "url": "/framelift/" + name,
+            self.answer(200, {"version": version, "url": "/framelift/" + name,
                               "sha256": hashlib.sha256(data).hexdigest(), "size": len(data),
-                              "notes": "FrameLift " + ".".join(map(str, version))})
-        elif path.startswith("/framelift/") and path[11:] in [name for _, name in releases]:
+                              "notes": "FrameLift " + version})
+        elif path.startswith("/framelift/") and path[11:] in [name for _, _, name in releases]:
             with open(os.path.join(RELEASES, path[11:]), "rb") as f:
                 self.answer(200, f.read(), "application/octet-stream")
         else:
