@@ -26,7 +26,7 @@ namespace FrameLift.Core
 
         static Updater()
         {
-            Http.DefaultRequestHeaders.UserAgent.ParseAdd("FrameLift/1.2.0");
+            Http.DefaultRequestHeaders.UserAgent.ParseAdd("FrameLift/" + AppConfig.Version);
         }
 
         /// <summary>The installed executable's real path, for relaunching after an update.</summary>
@@ -52,7 +52,7 @@ namespace FrameLift.Core
                     Notes = d.ContainsKey("notes") ? d["notes"] as string : "",
                 };
                 Version remote, local;
-                if (Version.TryParse(info.Version, out remote) && Version.TryParse("1.2.0", out local) && remote > local) return info;
+                if (Version.TryParse(info.Version, out remote) && Version.TryParse(AppConfig.Version, out local) && remote > local) return info;
             }
             catch (Exception ex) { Log.Error("Update check failed", ex); }
             return null;
