@@ -69,23 +69,23 @@ namespace FrameLift.Core
             catch { return; }
             w.Owner = owner;
 
-            T<TextBlock>(w, "Sub").Text = "Tell Solbenor what happened in " + appName + " and he'll look at it. For a fast reply, you can also open a ticket in the Discord.";
-            T<CheckBox>(w, "Shot").Content = "Include a screenshot of the " + appName + " window";
+            Find<TextBlock>(w, "Sub").Text = "Tell Solbenor what happened in " + appName + " and he'll look at it. For a fast reply, you can also open a ticket in the Discord.";
+            Find<CheckBox>(w, "Shot").Content = "Include a screenshot of the " + appName + " window";
             /* Without a picture the box is switched off and unticked. */
-            T<CheckBox>(w, "Shot").IsEnabled = shot != null;
-            if (shot == null) T<CheckBox>(w, "Shot").IsChecked = false;
+            Find<CheckBox>(w, "Shot").IsEnabled = shot != null;
+            if (shot == null) Find<CheckBox>(w, "Shot").IsChecked = false;
 
-            T<Border>(w, "Frame").MouseLeftButtonDown += (s, e) => { try { w.DragMove(); } catch { } };
-            T<Button>(w, "Cancel").Click += (s, e) => w.Close();
+            Find<Border>(w, "Frame").MouseLeftButtonDown += (s, e) => { try { w.DragMove(); } catch { } };
+            Find<Button>(w, "Cancel").Click += (s, e) => w.Close();
 
-            var send = T<Button>(w, "Send");
-            var status = T<TextBlock>(w, "Status");
+            var send = Find<Button>(w, "Send");
+            var status = Find<TextBlock>(w, "Status");
             bool sent = false;
 
             send.Click += async (s, e) =>
             {
                 if (sent) { w.Close(); return; }
-                string message = T<TextBox>(w, "Message").Text.Trim();
+                string message = Find<TextBox>(w, "Message").Text.Trim();
                 if (message.Length < 5) { Say(status, "Write a few words about what went wrong.", false); return; }
                 send.IsEnabled = false;
                 send.Content = "Sending…";
@@ -97,8 +97,8 @@ namespace FrameLift.Core
                         form.Add(new StringContent(product), "product");
                         form.Add(new StringContent(version), "version");
                         form.Add(new StringContent(message), "message");
-                        form.Add(new StringContent(T<TextBox>(w, "Discord").Text.Trim()), "discord");
-                        if (shot != null && T<CheckBox>(w, "Shot").IsChecked == true)
+                        form.Add(new StringContent(Find<TextBox>(w, "Discord").Text.Trim()), "discord");
+                        if (shot != null && Find<CheckBox>(w, "Shot").IsChecked == true)
                         {
                             var img = new ByteArrayContent(shot);
                             img.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
@@ -113,7 +113,7 @@ namespace FrameLift.Core
                             sent = true;
                             Say(status, string.IsNullOrEmpty(reply) ? "Thanks! Solbenor got your report." : reply, true);
                             send.Content = "Close";
-                            T<Button>(w, "Cancel").Visibility = Visibility.Collapsed;
+                            Find<Button>(w, "Cancel").Visibility = Visibility.Collapsed;
                         }
                         else
                         {
@@ -130,11 +130,11 @@ namespace FrameLift.Core
                 send.IsEnabled = true;
             };
 
-            T<TextBox>(w, "Message").Focus();
+            Find<TextBox>(w, "Message").Focus();
             w.ShowDialog();
         }
 
-        private static TEl T<TEl>(Window w, string name) where TEl : class { return (TEl)w.FindName(name); }
+        private static TEl Find<TEl>(Window w, string name) where TEl : class { return (TEl)w.FindName(name); }
         private static void Say(TextBlock t, string text, bool good)
         {
             t.Text = text;
