@@ -51,7 +51,7 @@ namespace FrameLift.Core
             return paths[0];
         }
 
-        ProcessStartInfo Start(string args)
+        ProcessStartInfo StartInfo(string args)
         {
             return new ProcessStartInfo(EngineExe, args)
             {
@@ -79,7 +79,7 @@ namespace FrameLift.Core
         {
             return Task.Run(() =>
             {
-                using (var p = Process.Start(Start(args)))
+                using (var p = Process.Start(StartInfo(args)))
                 {
                     p.StandardInput.Close();
                     var err = p.StandardError.ReadToEndAsync();
@@ -115,7 +115,7 @@ namespace FrameLift.Core
                 try
                 {
                     Directory.CreateDirectory(outDir);
-                    var psi = Start("render " + Quote(file) + " --settings " + Quote(settingsFile) + " --out " + Quote(outDir));
+                    var psi = StartInfo("render " + Quote(file) + " --settings " + Quote(settingsFile) + " --out " + Quote(outDir));
                     using (var p = Process.Start(psi))
                     {
                         try { p.PriorityClass = ProcessPriorityClass.BelowNormal; } catch { }
