@@ -67,7 +67,7 @@ namespace FrameLift.Core
         }
     }
 
-    // Colours and sizes for the docked before/after buttons.
+    // The stills of a before/after video (PNG files) and the sizes that place them.
     public sealed class CompareArt
     {
         public string Before, After, Handle, Mark;
